@@ -18,9 +18,9 @@ namespace Eto.Forms
         {
             Native = native;
             native.Tag = this;
-            native.MouseDown += (s, e) => MouseDown?.Invoke(this, new MouseEventArgs(e));
-            native.MouseMove += (s, e) => MouseMove?.Invoke(this, new MouseEventArgs(e));
-            native.MouseUp += (s, e) => MouseUp?.Invoke(this, new MouseEventArgs(e));
+            native.MouseDown += (s, e) => Bubble(e, c => c.MouseDown);
+            native.MouseMove += (s, e) => Bubble(e, c => c.MouseMove);
+            native.MouseUp += (s, e) => Bubble(e, c => c.MouseUp);
             native.KeyDown += (s, e) => KeyDown?.Invoke(this, new KeyEventArgs(e.KeyCode == swf.Keys.Escape ? Keys.Escape : Keys.None));
             if (native is swf.Form form) form.Deactivate += (s, e) => LostFocus?.Invoke(this, EventArgs.Empty);
             else native.LostFocus += (s, e) => LostFocus?.Invoke(this, EventArgs.Empty);
@@ -61,6 +61,21 @@ namespace Eto.Forms
         public Color BackgroundColor { set => Native.BackColor = value.ToSD(); }
         public string ToolTip { set => Tips.SetToolTip(Native, value); }
         public void Invalidate() => Native.Invalidate();
+
+        /// <summary>
+        /// A mouse event reaches the control under the mouse, then each control that holds it up to
+        /// its window, as Eto's mouse events bubble on Rhino's platform.
+        /// </summary>
+        void Bubble(swf.MouseEventArgs e, Func<Control, EventHandler<MouseEventArgs>> handler)
+        {
+            var point = e.Location;
+            for (var native = Native; native != null; native = native.Parent)
+            {
+                if (native.Tag is Control control) handler(control)?.Invoke(control, new MouseEventArgs(e.Button, point));
+                if (native is swf.Form) break;
+                point.Offset(native.Left, native.Top);
+            }
+        }
 
         internal void Relayout() => (Native.Parent ?? Native).PerformLayout();
 

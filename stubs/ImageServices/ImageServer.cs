@@ -115,8 +115,10 @@ public class ImageServer
         if (string.IsNullOrEmpty(key)) { Json(context, 401, new { detail = "missing API key" }); return; }
 
         string id = Guid.NewGuid().ToString("N");
-        using (var doc = JsonDocument.Parse(body))
-            _jobs[id] = new Job { Png = comfy ? RenderComfy(doc.RootElement) : RenderFlux(doc.RootElement) };
+        // One image at a time: libgdiplus can crash drawing text on several threads at once.
+        lock (_jobs)
+            using (var doc = JsonDocument.Parse(body))
+                _jobs[id] = new Job { Png = comfy ? RenderComfy(doc.RootElement) : RenderFlux(doc.RootElement) };
         if (comfy)
         {
             string requests = _root + path.Substring(0, path.Length - "inference".Length) + "requests/" + id;
