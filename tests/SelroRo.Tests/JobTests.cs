@@ -30,6 +30,15 @@ public class JobTests : IDisposable
 
     static JsonElement OnlyRender() => Studio.Overrides(Assert.Single(Studio.Services.Requests));
 
+    /// <summary>Chooses the render style and studio, captures and renders, and returns what the workflow received.</summary>
+    JsonElement Render(string style, string studio)
+    {
+        Studio.Choose(_panel, "_renderStyleDropDown", style);
+        Studio.Choose(_panel, "_studioDropDown", studio);
+        Studio.CaptureAndRender(_panel);
+        return OnlyRender();
+    }
+
     [Fact]
     public void CommandOpensTheStudioOwnedByRhinosWindowAndEscClosesIt()
     {
@@ -62,16 +71,13 @@ public class JobTests : IDisposable
     [Fact]
     public void RenderSendsCaptureStylesAndPromptThenShowsTheResultUntilReset()
     {
-        Studio.Choose(_panel, "_studioDropDown", "ZHA");
-        Studio.Choose(_panel, "_renderStyleDropDown", "Night");
         Studio.On(() => Studio.Get<TextArea>((object)_panel, "_promptBox").Text = "glass tower");
-        Studio.CaptureAndRender(_panel);
+        var overrides = Render("Night", "ZHA");
 
         Assert.Equal("rendered  ·  save or capture another view", Status);
         var request = Assert.Single(Studio.Services.Requests);
         Assert.Equal("/deployments/dep-1/inference", request.Path);
         Assert.Equal("comfy-key", request.Key);
-        var overrides = Studio.Overrides(request);
         Assert.Equal("8", Studio.Node(overrides, "11"));
         Assert.Equal("3", Studio.Node(overrides, "43"));
         Assert.Equal("glass tower", Studio.Node(overrides, "28"));
@@ -218,10 +224,7 @@ public class JobTests : IDisposable
         Assert.Equal("ZHA prompt saved.", Studio.Answer(() => Studio.Press(Studio.FindBeside(zha, "save"))));
         Studio.CloseSettings(dialog);
 
-        Studio.Choose(_panel, "_renderStyleDropDown", "Night");
-        Studio.Choose(_panel, "_studioDropDown", "ZHA");
-        Studio.CaptureAndRender(_panel);
-        var overrides = OnlyRender();
+        var overrides = Render("Night", "ZHA");
         Assert.Equal("8", Studio.Node(overrides, "11"));
         Assert.Equal("night edited", Studio.Node(overrides, "28"));
         Assert.Equal("zha edited", Studio.Node(overrides, StudioSettings.StudioNodeId["ZHA"]));
@@ -256,10 +259,7 @@ public class JobTests : IDisposable
         Assert.Equal(new[] { "Blueprint" }, StudioSettings.CustomRenderStyles().Keys);
         Studio.CloseSettings(dialog);
 
-        Studio.Choose(_panel, "_studioDropDown", "Blob");
-        Studio.Choose(_panel, "_renderStyleDropDown", "Blueprint");
-        Studio.CaptureAndRender(_panel);
-        var overrides = OnlyRender();
+        var overrides = Render("Blueprint", "Blob");
         Assert.Equal("8", Studio.Node(overrides, "11"));
         Assert.Equal("blue lines", Studio.Node(overrides, "28"));
     }

@@ -85,14 +85,16 @@ public static class Studio
     public static StudioPanel Open()
     {
         Reset();
-        On(() => CloseAll());
+        On(CloseAll);
         Assert.True(On(() => RhinoApp.RunScript("SelroRoStudio", false)));
         return On(() => _app.Windows.OfType<StudioPanel>().Single());
     }
 
     public static void CloseAll()
     {
-        foreach (var window in _app.Windows.Where(w => w != RhinoEtoApp.MainWindow)) window.Close();
+        // Closing a window closes the ones it owns too.
+        foreach (var window in _app.Windows.Where(w => w != RhinoEtoApp.MainWindow))
+            if (!((swf.Form)window.ControlObject).IsDisposed) window.Close();
     }
 
     public static IEnumerable<Window> Windows => On(() => _app.Windows);
