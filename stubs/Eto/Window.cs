@@ -60,6 +60,8 @@ namespace Eto.Forms
                 Closing?.Invoke(this, args);
                 e.Cancel = args.Cancel;
             };
+            // A closed window lets go of its content, which the code may show again in another.
+            NativeForm.FormClosed += (s, e) => NativeForm.Controls.Clear();
         }
 
         internal swf.Form NativeForm => (swf.Form)Native;

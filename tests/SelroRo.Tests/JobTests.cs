@@ -133,7 +133,7 @@ public class JobTests : IDisposable
     [Fact]
     public void MultiViewRendersEachTickedCameraAndSavesThemAll()
     {
-        Studio.Press(Btn("_camerasBtn"));
+        for (int press = 0; press < 3; press++) Studio.Press(Btn("_camerasBtn"));  // open, close, open again
         var names = Studio.Get<List<string>>(_panel, "_cameraNames");
         var checks = Studio.Get<List<CheckBox>>(_panel, "_cameraChecks");
         Assert.Equal(new[] { null, "Front", "Top" }, Studio.On(() => names.ToArray()));
