@@ -26,12 +26,13 @@ namespace Eto.Forms
 
     public class MouseEventArgs : EventArgs
     {
-        public MouseEventArgs(MouseButtons buttons, Keys modifiers, PointF location) { Buttons = buttons; Location = location; }
         internal MouseEventArgs(swf.MouseButtons buttons, sd.Point location)
-            : this((buttons.HasFlag(swf.MouseButtons.Left) ? MouseButtons.Primary : 0)
-                   | (buttons.HasFlag(swf.MouseButtons.Right) ? MouseButtons.Alternate : 0)
-                   | (buttons.HasFlag(swf.MouseButtons.Middle) ? MouseButtons.Middle : 0),
-                   Keys.None, new PointF(location.X, location.Y)) { }
+        {
+            Buttons = (buttons.HasFlag(swf.MouseButtons.Left) ? MouseButtons.Primary : 0)
+                    | (buttons.HasFlag(swf.MouseButtons.Right) ? MouseButtons.Alternate : 0)
+                    | (buttons.HasFlag(swf.MouseButtons.Middle) ? MouseButtons.Middle : 0);
+            Location = new PointF(location.X, location.Y);
+        }
         public MouseButtons Buttons { get; }
         public PointF Location { get; }
     }

@@ -66,8 +66,6 @@ namespace Rhino.DocObjects.Tables
         readonly ViewTable _viewTable;
         internal NamedViewTable(ViewTable viewTable) { _viewTable = viewTable; }
 
-        public int Count => _views.Count;
-
         /// <summary>Saves the viewport's view under a name; here the saved view is a camera named so.</summary>
         public int Add(string name, Guid viewportId)
         {
@@ -103,8 +101,7 @@ namespace Rhino.Display
     {
         readonly Stack<string> _pushed = new Stack<string>();
         public Guid Id { get; } = Guid.NewGuid();
-        public string Name => "Perspective";
-        /// <summary>What the viewport shows: its own name, or a restored named view's.</summary>
+        /// <summary>What the viewport shows: Perspective, or a restored named view.</summary>
         internal string Projection { get; set; } = "Perspective";
 
         public void PushViewProjection() => _pushed.Push(Projection);
