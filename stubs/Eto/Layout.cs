@@ -73,7 +73,7 @@ namespace Eto.Forms
             int alongRoom = Vertical ? height : width, acrossRoom = Vertical ? width : height;
             var sizes = shown.Select(i => Natural(i, acrossRoom)).ToArray();
             int expanding = shown.Count(i => i.Expand);
-            int fixedAlong = shown.Where(i => !i.Expand).Select(i => Natural(i, acrossRoom).Width).Sum()
+            int fixedAlong = Enumerable.Range(0, shown.Length).Where(n => !shown[n].Expand).Sum(n => sizes[n].Width)
                              + _spacing * Math.Max(0, shown.Length - 1);
             int share = expanding == 0 ? 0 : Math.Max(0, alongRoom - fixedAlong) / expanding;
             int pos = 0;
