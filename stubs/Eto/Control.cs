@@ -1,5 +1,6 @@
 // Stand-in for Eto.Forms' controls (the part SelroRo calls), each handing on to a Windows Forms control.
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Eto.Drawing;
 using sd = System.Drawing;
@@ -77,7 +78,18 @@ namespace Eto.Forms
             }
         }
 
-        internal void Relayout() => (Native.Parent ?? Native).PerformLayout();
+        /// <summary>
+        /// Lays out again each layout that holds this control, from its window down, so that a change of
+        /// natural size is measured afresh at every level, as Eto does when a control is shown, hidden or
+        /// changed.
+        /// </summary>
+        internal void Relayout()
+        {
+            var holders = new Stack<swf.Control>();
+            for (var native = Native; native != null; native = native.Parent)
+                holders.Push(native);
+            while (holders.Count > 0) holders.Pop().PerformLayout();
+        }
 
         /// <summary>The natural size at the given width (0: unconstrained).</summary>
         internal virtual sd.Size Preferred(int availableWidth) => Native.GetPreferredSize(new sd.Size(availableWidth, 0));
@@ -250,7 +262,7 @@ namespace Eto.Forms
                 if (_content != null) Native.Controls.Remove(_content.Native);
                 _content = value;
                 if (value != null) Native.Controls.Add(value.Native);
-                Native.PerformLayout();
+                Relayout();
             }
         }
 

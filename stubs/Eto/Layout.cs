@@ -105,14 +105,14 @@ namespace Eto.Forms
             {
                 base.InsertItem(index, item);
                 if (item.Control != null) _owner.Native.Controls.Add(item.Control.Native);
-                _owner.Native.PerformLayout();
+                _owner.Relayout();
             }
 
             protected override void ClearItems()
             {
                 foreach (var item in this.Where(i => i.Control != null)) _owner.Native.Controls.Remove(item.Control.Native);
                 base.ClearItems();
-                _owner.Native.PerformLayout();
+                _owner.Relayout();
             }
         }
     }

@@ -113,7 +113,7 @@ public class JobTests : IDisposable
         var refBar = Studio.Get<Panel>(_panel, "_refImageBar");
         Assert.False(Studio.On(() => refBar.Visible));
         Studio.Choose(_panel, "_renderStyleDropDown", "Style Transfer");
-        Assert.True(Studio.On(() => refBar.Visible));
+        Assert.True(Studio.OnScreen(Btn("_refImageBtn")));
         Studio.CaptureAndRender(_panel);
         Assert.Equal("upload a reference image for style transfer", Status);
         Assert.Empty(Studio.Services.Requests);
@@ -255,6 +255,8 @@ public class JobTests : IDisposable
         Assert.Equal("Added 'Blueprint' to Render styles.", Add("Blueprint", "blue lines", 0));
         Assert.Equal("Added 'Blob' to Form Finding styles.", Add("Blob", "soft blob", 1));
         Assert.Equal("Added 'Temp' to Render styles.", Add("Temp", "t", 0));
+        Assert.All(new[] { "[Render]  Blueprint", "[Render]  Temp", "[Form Finding]  Blob" },
+                   row => Assert.True(Studio.OnScreen(Studio.FindBeside(Studio.Find<Label>(dialog, row), "delete"))));
         Studio.Press(Studio.FindBeside(Studio.Find<Label>(dialog, "[Render]  Temp"), "delete"));
         Assert.Equal(new[] { "Blueprint" }, StudioSettings.CustomRenderStyles().Keys);
         Studio.CloseSettings(dialog);

@@ -145,6 +145,16 @@ public static class Studio
     static IEnumerable<swf.Control> Descendants(swf.Control control) =>
         control.Controls.Cast<swf.Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
 
+    /// <summary>Whether the control is shown whole inside each control that holds it, up to its window, so its user can click it.</summary>
+    public static bool OnScreen(Control control) => On(() =>
+    {
+        var native = (swf.Control)control.ControlObject;
+        var bounds = native.Parent.RectangleToScreen(native.Bounds);
+        for (var holder = native.Parent; holder != null; holder = holder.Parent)
+            if (!holder.RectangleToScreen(holder.ClientRectangle).Contains(bounds)) return false;
+        return native.Visible && !bounds.IsEmpty;
+    });
+
     public static string Status(StudioPanel panel) => On(() => Get<Label>((object)panel, "_statusLabel").Text);
 
     /// <summary>Raises a Windows Forms mouse event (Down, Move or Up) on the control, with the left button.</summary>
