@@ -214,11 +214,15 @@ public static class Studio
         });
     }
 
+    /// <summary>Set when the gear's click has returned: the dialog has closed and the Studio has refreshed its lists.</summary>
+    static ManualResetEventSlim _gearReturned;
+
     /// <summary>Presses the gear and returns the settings dialog it opened.</summary>
     public static SettingsDialog OpenSettings(StudioPanel panel)
     {
         var gear = (swf.Button)Find(panel, "⚙").ControlObject;
-        _app.AsyncInvoke(() => gear.PerformClick());
+        var returned = _gearReturned = new ManualResetEventSlim();
+        _app.AsyncInvoke(() => { gear.PerformClick(); returned.Set(); });
         WaitFor(() => _app.Windows.OfType<SettingsDialog>().Any(d => ((swf.Form)d.ControlObject).Visible));
         return On(() => _app.Windows.OfType<SettingsDialog>().Single());
     }
@@ -226,7 +230,7 @@ public static class Studio
     public static void CloseSettings(SettingsDialog dialog)
     {
         On(() => dialog.Close());
-        WaitFor(() => !_app.Windows.OfType<SettingsDialog>().Any());
+        Assert.True(_gearReturned.Wait(TimeSpan.FromSeconds(60)));
     }
 
     /// <summary>The workflow overrides of a RunComfy request that reached the stand-in.</summary>
