@@ -33,7 +33,7 @@ namespace SelroRo
 
         /// <summary>
         /// One client per FluxClient, shared by all concurrent jobs of a batch, so the key header
-        /// and timeout apply to every submit, poll and download.
+        /// and timeout apply to every submit, poll and download from the API's own host.
         /// </summary>
         private readonly HttpClient _http;
 
@@ -53,7 +53,7 @@ namespace SelroRo
 
         /// <summary>
         /// The HttpClient is owned here, so disposing the client cancels any poll or download still
-        /// running on it.
+        /// running on it; a download from another host stops with the batch's token.
         /// </summary>
         public void Dispose() => _http.Dispose();
 
@@ -174,15 +174,15 @@ namespace SelroRo
                 pending.Remove(done);
                 try
                 {
-                    // Awaiting rethrows the job's own exception, including a cancellation, which
-                    // the catch below logs like any other failure.
+                    // Awaiting rethrows the job's own exception. A cancellation of the caller's
+                    // token is not caught below, so the batch ends as cancelled.
                     byte[] png = await done;
                     results.Add(png);
                     // onImageReady runs on whatever context resumed this await. A caller that
                     // touches the UI must marshal the call itself.
                     onImageReady?.Invoke(png, ++ready);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is OperationCanceledException && ct.IsCancellationRequested))
                 {
                     // One failed job doesn't sink the rest of the batch — keep waiting on
                     // whatever's still in flight and return whatever does complete.
@@ -258,8 +258,10 @@ namespace SelroRo
                 string pt;
                 try
                 {
-                    pr = await _http.GetAsync(pollUrl, ct);
-                    pt = await pr.Content.ReadAsStringAsync();
+                    // Each poll's response is disposed once its body is read; its status stays
+                    // readable below.
+                    using (pr = await _http.GetAsync(pollUrl, ct))
+                        pt = await pr.Content.ReadAsStringAsync();
                     // The error counter resets on any answered poll, so only five network failures
                     // in a row end the job.
                     netErrors = 0;
@@ -296,9 +298,14 @@ namespace SelroRo
                         {
                             string imageUrl = sampEl.GetString();
                             progress.Report($"downloading image {idx}/{total}...");
-                            // The download takes no token, so cancelling during it does not stop
-                            // it; the image is still returned.
-                            byte[] png = await _http.GetByteArrayAsync(imageUrl);
+                            // The sample URL comes from the poll answer, so the key goes with it
+                            // only to the submit endpoint's scheme, host and port; a delivery host
+                            // gets no key. Cancelling the batch also stops this download.
+                            bool apiHost = Uri.Compare(new Uri(imageUrl), new Uri(SubmitUrl), UriComponents.SchemeAndServer,
+                                                       UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
+                            using var plain     = new HttpClient { Timeout = _http.Timeout };
+                            using var imageResp = await (apiHost ? _http : plain).GetAsync(imageUrl, ct);
+                            byte[] png = await imageResp.EnsureSuccessStatusCode().Content.ReadAsByteArrayAsync();
                             return png;
                         }
                         throw new Exception($"Ready but no result.sample: {pt}");

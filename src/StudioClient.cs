@@ -236,8 +236,10 @@ namespace SelroRo
                 string body;
                 try
                 {
-                    resp = await _http.GetAsync(pollUrl, ct);
-                    body = await resp.Content.ReadAsStringAsync();
+                    // Each poll's response is disposed once its body is read; its status stays
+                    // readable below.
+                    using (resp = await _http.GetAsync(pollUrl, ct))
+                        body = await resp.Content.ReadAsStringAsync();
                     // The counter resets on any successful read, so only five consecutive network
                     // failures abort; scattered failures never accumulate. A failed poll still
                     // consumes one of the MaxPolls iterations.
@@ -330,10 +332,14 @@ namespace SelroRo
 
             progress.Report("Downloading image...");
             Log($"Downloading: {imgUrl}");
-            // This request passes no cancellation token, so cancelling during the final image
-            // download has no effect on it. The image URL comes from the result body and gets the
-            // same Bearer and Accept headers as every other request.
-            var imageBytes = await _http.GetByteArrayAsync(imgUrl);
+            // The image URL comes from the result body, so the Bearer key goes with it only to the
+            // API's own scheme, host and port; an image on any other host is fetched without it.
+            // Cancelling the render also stops this download.
+            bool apiHost = Uri.Compare(new Uri(imgUrl), new Uri(BaseUrl), UriComponents.SchemeAndServer,
+                                       UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
+            using var plain     = new HttpClient { Timeout = _http.Timeout };
+            using var imageResp = await (apiHost ? _http : plain).GetAsync(imgUrl, ct);
+            var imageBytes = await imageResp.EnsureSuccessStatusCode().Content.ReadAsByteArrayAsync();
             Log($"Downloaded {imageBytes.Length} bytes.");
             return imageBytes;
         }

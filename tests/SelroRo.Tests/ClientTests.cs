@@ -142,6 +142,26 @@ public class ClientTests
     }
 
     [Fact]
+    public async Task AResultImageOnAnotherHostIsFetchedWithoutTheServicesKeys()
+    {
+        string fluxUrl = null;
+        using (var images = new ScriptedServer((path, body) => (200, Png), "localhost"))
+        using (var flux = new ScriptedServer((path, body) => path == "/submit"
+                   ? (200, "{\"polling_url\":\"" + fluxUrl + "/poll\"}")
+                   : (200, "{\"status\":\"Ready\",\"result\":{\"sample\":\"" + images.Url + "/sample\"}}")))
+        using (Deployment(id => (200, null), id => "{\"status\":\"succeeded\"}", id => Image(images.Url + "/output")))
+        {
+            fluxUrl = flux.Url;
+            Environment.SetEnvironmentVariable("BFL_API_URL", fluxUrl + "/submit");
+            var variations = new FluxClient().RenderBatchAsync(new byte[] { 1 }, 800, 600, "BIG", new Progress<string>(), CancellationToken.None, 1);
+            Assert.Equal(Png, await Render(1, "Morning"));
+            Assert.Equal(Png, Assert.Single(await variations));
+            Assert.Equal(2, images.Headers.Count);
+            Assert.All(images.Headers, headers => Assert.Equal(new string[0], headers.AllKeys.Intersect(new[] { "Authorization", "x-key" })));
+        }
+    }
+
+    [Fact]
     public async Task AColdStartIsRetriedAndFailedCancelledOrEmptyJobsThrow()
     {
         int submits = 0;

@@ -255,11 +255,14 @@ public sealed class ScriptedServer : IDisposable
     readonly HttpListener _listener = new HttpListener();
     public readonly string Url;
     public readonly ConcurrentQueue<string> Bodies = new ConcurrentQueue<string>();
+    public readonly ConcurrentQueue<System.Collections.Specialized.NameValueCollection> Headers =
+        new ConcurrentQueue<System.Collections.Specialized.NameValueCollection>();
 
     /// <param name="answer">Path and body in; status and a string or byte[] body out.</param>
-    public ScriptedServer(Func<string, string, (int, object)> answer)
+    /// <param name="host">The host name in its URL, for a server that stands for another host.</param>
+    public ScriptedServer(Func<string, string, (int, object)> answer, string host = "127.0.0.1")
     {
-        Url = "http://127.0.0.1:" + Studio.FreePort();
+        Url = "http://" + host + ":" + Studio.FreePort();
         _listener.Prefixes.Add(Url + "/");
         _listener.Start();
         Task.Run(async () =>
@@ -271,6 +274,7 @@ public sealed class ScriptedServer : IDisposable
                 catch (Exception) { return; }
                 string body = new StreamReader(context.Request.InputStream).ReadToEnd();
                 if (body.Length > 0) Bodies.Enqueue(body);
+                Headers.Enqueue(context.Request.Headers);
                 var (status, reply) = answer(context.Request.Url.PathAndQuery, body);
                 var bytes = reply as byte[] ?? Encoding.UTF8.GetBytes((string)reply);
                 context.Response.StatusCode = status;
