@@ -467,6 +467,8 @@ namespace SelroRo
                 _hasSelection = false;
                 _isDragging   = false;
                 _croppedPng   = null;
+                // A capture taken in Form Finding can be rendered here, unless a run is in flight.
+                _renderBtn.Enabled = _fullCapturePng != null && _cts == null;
                 RefreshDisplay();
             }
             Status("theme: " + theme + (isRen ? "  ·  renders full capture" : "  ·  drag a region"), TextDim);
@@ -635,7 +637,9 @@ namespace SelroRo
                             {
                                 sysBase.Save(outMs, System.Drawing.Imaging.ImageFormat.Png);
                                 outMs.Position = 0;
+                                var previous = _workingBitmap;
                                 _workingBitmap = new Bitmap(outMs);
+                                previous.Dispose();
                                 _imageView.Invalidate();
                             }
                         }
@@ -668,6 +672,9 @@ namespace SelroRo
             // always used.
             if (ThemeSel() != "Form Finding") return;
             if (_workingBitmap == null || e.Buttons != MouseButtons.Primary) return;
+            // A new region ends the replay loop, which would otherwise composite the old
+            // variations into the region being dragged.
+            StopFormFindingLoop();
             _selStart = ViewToImage(e.Location);
             _selEnd   = _selStart;
             _isDragging   = true;
@@ -1004,14 +1011,19 @@ namespace SelroRo
             {
                 var dlg = new SelectFolderDialog { Title = "Save all renders" };
                 if (dlg.ShowDialog(this) == DialogResult.Ok)
+                {
+                    int saved = 0;
                     foreach (var (camName, bytes) in outputs)
                     {
                         // Files are named from the camera label with spaces replaced. Two cameras
                         // with the same label would write to the same path.
                         var path = System.IO.Path.Combine(dlg.Directory, "render_" + camName.Replace(" ", "_") + ".png");
-                        try { System.IO.File.WriteAllBytes(path, bytes); }
+                        try { System.IO.File.WriteAllBytes(path, bytes); saved++; }
                         catch { }
                     }
+                    // Only the files written are counted, so a failed write shows in the status.
+                    Status("saved " + saved + " of " + outputs.Count + " renders → " + dlg.Directory, saved == outputs.Count ? Blue : Red);
+                }
             };
 
             var win = new Form
@@ -1132,7 +1144,9 @@ namespace SelroRo
                             // before cancellation could otherwise still run after Reset, Capture
                             // or a theme change and overwrite the canvas they just set.
                             if (token.IsCancellationRequested) return;
-                            // Reset to clean capture then composite this variation
+                            // Reset to clean capture then composite this variation. The previous
+                            // tick's canvas is disposed as it is replaced.
+                            _workingBitmap?.Dispose();
                             using (var ms = new System.IO.MemoryStream(cleanCapture))
                                 _workingBitmap = new Bitmap(ms);
                             // Each tick first rebuilds the canvas from the clean capture and only

@@ -69,11 +69,12 @@ namespace Eto.Drawing
 
     public enum ImageFormat { Png }
 
-    public abstract class Image
+    public abstract class Image : System.IDisposable
     {
         internal sd.Bitmap Native;
         public int Width => Native.Width;
         public int Height => Native.Height;
+        public void Dispose() => Native.Dispose();
     }
 
     public class Bitmap : Image

@@ -184,6 +184,12 @@ public class JobTests : IDisposable
         Assert.All(requests, r => Assert.Equal(FluxClient.BuildPrompt("BIG"), r.GetProperty("prompt").GetString()));
         string first = Studio.Pixels(Studio.Canvas(_panel));
         Studio.WaitFor(() => Studio.Pixels(Studio.Canvas(_panel)) != first, 5);
+        Studio.Mouse(canvas, "Down", x + 300, y + 150);
+        Studio.Mouse(canvas, "Move", x + 500, y + 300);
+        string dragging = Studio.Pixels(Studio.Canvas(_panel));
+        System.Threading.Thread.Sleep(1500);
+        Assert.Equal(dragging, Studio.Pixels(Studio.Canvas(_panel)));
+        Studio.Mouse(canvas, "Up", x + 500, y + 300);
 
         string folder = TempDir();
         Studio.Answer(() => Studio.Press(Btn("_saveBtn")), folder);
