@@ -121,7 +121,7 @@ namespace SelroRo
 
         // ── Run one batch of 4 BIG form-finding renders concurrently ─────────
         public async Task<List<byte[]>> RenderBatchAsync(
-            byte[] capturePng,
+            byte[] captureJpeg,
             int width,
             int height,
             string studio,
@@ -134,7 +134,7 @@ namespace SelroRo
             // The prompt and the Base64 image are built once and shared by all jobs, so every job
             // sends an identical request body apart from its seed.
             string prompt = BuildPrompt(studio, customPrompt);
-            string imgB64 = Convert.ToBase64String(capturePng);
+            string imgB64 = Convert.ToBase64String(captureJpeg);
 
             Log($"Form Finding batch of {count} | Studio: {studio} | {width}×{height}");
 

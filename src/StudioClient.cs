@@ -75,7 +75,7 @@ namespace SelroRo
             CancellationToken ct,
             string studioStyle,
             string renderStyle,
-            byte[]  refImagePng       = null,
+            byte[]  refImageJpeg      = null,
             string? customPrompt      = null,
             string? renderPromptText  = null,
             string? studioPromptText  = null,
@@ -86,7 +86,7 @@ namespace SelroRo
             var dataUri = "data:image/jpeg;base64," + Convert.ToBase64String(capturePng);
             Log($"Capture: {capturePng.Length} bytes | Studio: {studioStyle} | Render: {renderStyle}");
 
-            var (requestId, statusUrl, resultUrl) = await SubmitAsync(dataUri, studioStyle, renderStyle, refImagePng, customPrompt, renderPromptText, studioPromptText, forceCustomRoute, progress, ct);
+            var (requestId, statusUrl, resultUrl) = await SubmitAsync(dataUri, studioStyle, renderStyle, refImageJpeg, customPrompt, renderPromptText, studioPromptText, forceCustomRoute, progress, ct);
             var resultAbsUrl                     = await PollAsync(requestId, statusUrl, resultUrl, progress, ct);
             var imageBytes                       = await DownloadAsync(resultAbsUrl, progress, ct);
             return imageBytes;
@@ -97,7 +97,7 @@ namespace SelroRo
             string captureDataUri,
             string studioStyle,
             string renderStyle,
-            byte[]? refImagePng,
+            byte[]? refImageJpeg,
             string? customPrompt,
             string? renderPromptText,
             string? studioPromptText,
@@ -153,9 +153,9 @@ namespace SelroRo
             }
 
             // Optional reference image (node 22) — for Style Transfer only
-            if (isStyleTransfer && refImagePng is { Length: > 0 })
+            if (isStyleTransfer && refImageJpeg is { Length: > 0 })
             {
-                var refUri = "data:image/jpeg;base64," + Convert.ToBase64String(refImagePng);
+                var refUri = "data:image/jpeg;base64," + Convert.ToBase64String(refImageJpeg);
                 overrides["22"] = new { inputs = new { image = refUri } };
             }
 

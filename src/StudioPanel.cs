@@ -18,7 +18,7 @@ namespace SelroRo
         // ─── State ────────────────────────────────────────────────────────
         private Bitmap _workingBitmap;   // current canvas (possibly composited)
         private byte[] _fullCapturePng;  // original full viewport capture (always kept)
-        private byte[] _croppedPng;      // crop of selection (for form finding)
+        private byte[] _croppedJpeg;     // crop of selection (for form finding)
         private CancellationTokenSource _cts;
         private PointF _selStart, _selEnd;
         private bool _isDragging, _hasSelection;
@@ -38,7 +38,7 @@ namespace SelroRo
         private Button _refImageBtn;
         private Label _refImageLabel;
         private Panel _refImageBar;
-        private byte[] _referenceImagePng;
+        private byte[] _referenceImageJpeg;
         private Button _camerasBtn;
 
         // Camera selection
@@ -466,7 +466,7 @@ namespace SelroRo
             {
                 _hasSelection = false;
                 _isDragging   = false;
-                _croppedPng   = null;
+                _croppedJpeg  = null;
                 // A capture taken in Form Finding can be rendered here, unless a run is in flight.
                 _renderBtn.Enabled = _fullCapturePng != null && _cts == null;
                 RefreshDisplay();
@@ -514,7 +514,7 @@ namespace SelroRo
                     _workingBitmap  = new Bitmap(ms);
                     _hasSelection   = false;
                     _isDragging     = false;
-                    _croppedPng     = null;
+                    _croppedJpeg    = null;
                     // Old variations are dropped so Save does not export results from a previous
                     // capture.
                     _ffResults.Clear();
@@ -730,14 +730,14 @@ namespace SelroRo
                 using (var sys = new System.Drawing.Bitmap(ms))
                 {
                     // The rectangle is clipped to the capture. A crop that ends up empty leaves
-                    // _croppedPng as it was.
+                    // _croppedJpeg as it was.
                     int x  = Math.Max(0, r.X), y  = Math.Max(0, r.Y);
                     int cw = Math.Min(r.Width,  sys.Width  - x);
                     int ch = Math.Min(r.Height, sys.Height - y);
                     if (cw <= 0 || ch <= 0) return;
                     // The crop is cut from _fullCapturePng, not from the canvas, so composited
-                    // variations never feed into the next run. Despite its name, _croppedPng holds
-                    // JPEG bytes at quality 95.
+                    // variations never feed into the next run. The crop is JPEG at
+                    // quality 95.
                     using (var crop = sys.Clone(new System.Drawing.Rectangle(x, y, cw, ch), sys.PixelFormat))
                     using (var outMs = new MemoryStream())
                     {
@@ -750,7 +750,7 @@ namespace SelroRo
                             crop.Save(outMs, encoder, encParams);
                         else
                             crop.Save(outMs, System.Drawing.Imaging.ImageFormat.Jpeg);
-                        _croppedPng = outMs.ToArray();
+                        _croppedJpeg = outMs.ToArray();
                     }
                 }
             }
@@ -763,7 +763,7 @@ namespace SelroRo
             StopFormFindingLoop();
             _hasSelection = false;
             _isDragging   = false;
-            _croppedPng   = null;
+            _croppedJpeg   = null;
             // Render stays available after clearing only in Render mode with a capture present.
             _renderBtn.Enabled   = ThemeSel() == "Render" && _fullCapturePng != null;
             _clearSelBtn.Enabled = false;
@@ -781,7 +781,7 @@ namespace SelroRo
                 _workingBitmap = new Bitmap(ms);
                 _hasSelection  = false;
                 _isDragging    = false;
-                _croppedPng    = null;
+                _croppedJpeg   = null;
                 _ffResults.Clear();
                 _clearSelBtn.Enabled = false;
                 _renderBtn.Enabled   = ThemeSel() == "Render";
@@ -798,7 +798,7 @@ namespace SelroRo
 
             if (theme == "Form Finding")
             {
-                if (_croppedPng == null) { Status("drag a region first", Red); return; }
+                if (_croppedJpeg == null) { Status("drag a region first", Red); return; }
                 await RunFormFinding(studio);
                 return; // FF runs its own loop internally
             }
@@ -808,7 +808,7 @@ namespace SelroRo
             string renderStyle = RenderStyleSel();
             if (renderStyle == "Style Transfer")
             {
-                if (_referenceImagePng == null || _referenceImagePng.Length == 0)
+                if (_referenceImageJpeg == null || _referenceImageJpeg.Length == 0)
                 {
                     Status("upload a reference image for style transfer", Color.FromArgb(255, 180, 50, 255));
                     return;
@@ -827,7 +827,7 @@ namespace SelroRo
             try
             {
                 string prompt = _promptBox.Text ?? "";
-                byte[] refImg = _referenceImagePng;
+                byte[] refImg = _referenceImageJpeg;
                 int camRatioIdx = Math.Max(0, Math.Min(_ratioDropDown.SelectedIndex, RatioW.Length - 1));
                 int camCapW = RatioW[camRatioIdx], camCapH = RatioH[camRatioIdx];
 
@@ -1073,7 +1073,7 @@ namespace SelroRo
 
             try
             {
-                byte[] crop = _croppedPng;
+                byte[] crop = _croppedJpeg;
                 int step = 0;
                 var userPrompt = _promptBox.Text ?? "";
                 var progress = new Progress<string>(msg =>
@@ -1218,9 +1218,8 @@ namespace SelroRo
                 using (var ms  = new System.IO.MemoryStream())
                 {
                     // The reference is stored re-encoded as JPEG whatever its source format.
-                    // _referenceImagePng therefore holds JPEG bytes.
                     sys.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
-                    _referenceImagePng = ms.ToArray();
+                    _referenceImageJpeg = ms.ToArray();
                     var fname = System.IO.Path.GetFileName(dlg.FileName);
                     // Names longer than 8 characters show their first 6 plus "..". Example:
                     // "reference.png" shows "refere..".
@@ -1245,7 +1244,7 @@ namespace SelroRo
             _clearSelBtn.Enabled = !busy && _hasSelection;
             // Render needs a capture in Render mode and a crop in Form Finding mode, matching the
             // checks in OnRender.
-            _renderBtn.Enabled   = !busy && (ThemeSel() == "Render" ? _fullCapturePng != null : _croppedPng != null);
+            _renderBtn.Enabled   = !busy && (ThemeSel() == "Render" ? _fullCapturePng != null : _croppedJpeg != null);
             _cancelBtn.Enabled   = busy;
             _resetBtn.Enabled    = !busy && _fullCapturePng != null;
             // Save is allowed with either a canvas or stored variations, mirroring the two
