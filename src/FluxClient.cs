@@ -272,7 +272,7 @@ namespace SelroRo
                     // Only network-level errors are retried. An HTTP error status below does not
                     // go through this path and fails the job at once.
                     if (++netErrors >= 5)
-                        throw new Exception($"Lost connection during poll.", ex);
+                        throw new Exception("Lost connection during poll.", ex);
                     continue;
                 }
 

@@ -144,23 +144,20 @@ namespace SelroRo
                     Wrap = true };
                 _renderEdits[name] = ta;
                 var resetBtn = SmallBtn("reset", TextDim);
-                // The loop variable is copied so each button handler captures this style's name,
-                // which is also the key into _renderEdits.
-                string cap = name;
                 resetBtn.Click += (s, e) =>
                 {
-                    StudioSettings.ResetRenderPrompt(cap);
+                    StudioSettings.ResetRenderPrompt(name);
                     // After resetting the stored prompt, the box shows the default text. Any
                     // unsaved edits in it are discarded.
-                    _renderEdits[cap].Text = StudioSettings.RenderPromptDefault(cap);
+                    _renderEdits[name].Text = StudioSettings.RenderPromptDefault(name);
                 };
                 var saveBtn = SmallBtn("save", Amber);
                 saveBtn.Click += (s, e) =>
                 {
                     // The text is saved untrimmed, unlike keys and custom prompts, so leading and
                     // trailing whitespace is kept.
-                    StudioSettings.SaveRenderPrompt(cap, _renderEdits[cap].Text);
-                    MessageBox.Show(this, cap + " prompt saved.", "BRAVOTIA Studio",
+                    StudioSettings.SaveRenderPrompt(name, _renderEdits[name].Text);
+                    MessageBox.Show(this, name + " prompt saved.", "BRAVOTIA Studio",
                         MessageBoxType.Information);
                 };
                 panel.Add(GroupBox(name, ta, resetBtn, saveBtn));
@@ -183,19 +180,16 @@ namespace SelroRo
                     Wrap = true };
                 _studioEdits[name] = ta;
                 var resetBtn = SmallBtn("reset", TextDim);
-                // Same per-iteration copy as in the render tab, so each handler targets its own
-                // studio.
-                string cap = name;
                 resetBtn.Click += (s, e) =>
                 {
-                    StudioSettings.ResetStudioPrompt(cap);
-                    _studioEdits[cap].Text = StudioSettings.StudioPromptDefault(cap);
+                    StudioSettings.ResetStudioPrompt(name);
+                    _studioEdits[name].Text = StudioSettings.StudioPromptDefault(name);
                 };
                 var saveBtn = SmallBtn("save", Amber);
                 saveBtn.Click += (s, e) =>
                 {
-                    StudioSettings.SaveStudioPrompt(cap, _studioEdits[cap].Text);
-                    MessageBox.Show(this, cap + " prompt saved.", "BRAVOTIA Studio",
+                    StudioSettings.SaveStudioPrompt(name, _studioEdits[name].Text);
+                    MessageBox.Show(this, name + " prompt saved.", "BRAVOTIA Studio",
                         MessageBoxType.Information);
                 };
                 panel.Add(GroupBox(name, ta, resetBtn, saveBtn));
@@ -305,13 +299,10 @@ namespace SelroRo
             {
                 string section = e.Item1, name = e.Item2, prompt = e.Item3;
                 var delBtn = SmallBtn("delete", Red);
-                // Copies scoped to this iteration give each delete handler its own section and
-                // name to act on.
-                string theme = section, sName = name;
                 delBtn.Click += (s, ev) =>
                 {
-                    if (theme == "Render") StudioSettings.DeleteCustomRenderStyle(sName);
-                    else StudioSettings.DeleteCustomFormStudio(sName);
+                    if (section == "Render") StudioSettings.DeleteCustomRenderStyle(name);
+                    else StudioSettings.DeleteCustomFormStudio(name);
                     // Rebuilding from inside a button's own click handler removes that button;
                     // nothing after this call touches the row.
                     RebuildCustomList();

@@ -116,9 +116,8 @@ namespace SelroRo
             var resolvedPrompt      = hasExplicitRenderPrompt
                 ? renderPromptText
                 : (hasExplicitCustomPrompt ? customPrompt : null);
-            // Non-short-circuit OR: both operands are always evaluated, so the result is the same
-            // as with ||. Any non-blank prompt, or forceCustomRoute, takes the custom route.
-            var useCustomRoute      = !string.IsNullOrEmpty(resolvedPrompt) | forceCustomRoute;
+            // Any non-blank prompt, or forceCustomRoute, takes the custom route.
+            var useCustomRoute      = !string.IsNullOrEmpty(resolvedPrompt) || forceCustomRoute;
             // Style Transfer keeps its own index (7) even when the custom route is taken, so a
             // prompt never overrides it; otherwise the custom route maps to index 8
             // (CustomPrompt).

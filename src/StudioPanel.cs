@@ -331,7 +331,7 @@ namespace SelroRo
                             Orientation = Orientation.Horizontal, Spacing = 8,
                             VerticalContentAlignment = VerticalAlignment.Center,
                             Items = {
-                                (Control)new Label { Text = "RENDER CAMERAS",
+                                new Label { Text = "RENDER CAMERAS",
                                     Font = new Eto.Drawing.Font("Consolas", 6f, FontStyle.Bold), TextColor = TextMuted },
                                 new StackLayoutItem(null, expand: true),
                                 refreshBtn
@@ -346,23 +346,23 @@ namespace SelroRo
         private void RefreshCameraList()
         {
             // Remember which ones were checked
-            var checked_ = new HashSet<string>();
+            var checkedNames = new HashSet<string>();
             // Checked state is remembered by name across a refresh. "__active__" stands in for the
             // active viewport, whose name entry is null.
             for (int i = 0; i < _cameraChecks.Count; i++)
                 if (_cameraChecks[i].Checked == true)
-                    checked_.Add(_cameraNames[i] ?? "__active__");
+                    checkedNames.Add(_cameraNames[i] ?? "__active__");
 
             _cameraChecks.Clear();
             _cameraNames.Clear();
             _cameraListLayout.Items.Clear();
 
             // Always include the currently active viewport
-            AddCameraRow(null, "Active Viewport", checked_.Count == 0 || checked_.Contains("__active__"));
+            AddCameraRow(null, "Active Viewport", checkedNames.Count == 0 || checkedNames.Contains("__active__"));
 
             // One row per Named View
             foreach (var name in ViewportCapture.GetNamedViews())
-                AddCameraRow(name, name, checked_.Contains(name));
+                AddCameraRow(name, name, checkedNames.Contains(name));
 
             UpdateCameraBtn();
         }
@@ -763,7 +763,7 @@ namespace SelroRo
             StopFormFindingLoop();
             _hasSelection = false;
             _isDragging   = false;
-            _croppedJpeg   = null;
+            _croppedJpeg  = null;
             // Render stays available after clearing only in Render mode with a capture present.
             _renderBtn.Enabled   = ThemeSel() == "Render" && _fullCapturePng != null;
             _clearSelBtn.Enabled = false;
@@ -908,7 +908,6 @@ namespace SelroRo
                         byte[] capture = cam == null ? _fullCapturePng
                             : await Task.Run(() => ViewportCapture.CaptureNamedView(cam, camCapW, camCapH), _cts.Token);
 
-                        byte[] cap = capture;
                         // Each camera gets an equal slice of 0–90%. Example: with 3 cameras, the
                         // second camera (doneN=1) starts at 1/3·90 = 30 and shows 35 while it
                         // renders.
@@ -922,7 +921,7 @@ namespace SelroRo
                             })));
 
                         byte[] rendered = await Task.Run(() =>
-                            new StudioClient().RenderAsync(cap, progress, _cts.Token, effectiveStudio,
+                            new StudioClient().RenderAsync(capture, progress, _cts.Token, effectiveStudio,
                                 effectiveStyle, refImg, prompt, renderPromptText, studioPromptText, forceCustom),
                             _cts.Token);
                         // Results are collected in camera order, and each one also replaces the
@@ -981,16 +980,12 @@ namespace SelroRo
                         Text = "💾 " + camName, BackgroundColor = BgInput,
                         TextColor = Amber, Font = new Eto.Drawing.Font("Consolas", 7f, FontStyle.Bold), Height = 22
                     };
-                    // The bytes and name are copied into locals so each button's handler saves its
-                    // own image.
-                    byte[] captured = bytes;
-                    string camNameLocal = camName;
                     saveBtn.Click += (s, e) =>
                     {
-                        var dlg = new SaveFileDialog { FileName = "render_" + camNameLocal.Replace(" ", "_") };
+                        var dlg = new SaveFileDialog { FileName = "render_" + camName.Replace(" ", "_") };
                         dlg.Filters.Add(new FileFilter("PNG", ".png"));
                         if (dlg.ShowDialog(this) == DialogResult.Ok)
-                            System.IO.File.WriteAllBytes(dlg.FileName, captured);
+                            System.IO.File.WriteAllBytes(dlg.FileName, bytes);
                     };
                     controls.Add(new StackLayout
                     {
@@ -1038,7 +1033,7 @@ namespace SelroRo
                     HorizontalContentAlignment = HorizontalAlignment.Center,
                     Items =
                     {
-                        (Control)new Label { Text = subtitle,
+                        new Label { Text = subtitle,
                             Font = new Eto.Drawing.Font("Consolas", 10f, FontStyle.Bold), TextColor = BravotiaRed },
                         new StackLayoutItem(layout, expand: true),
                         saveAllBtn
@@ -1083,7 +1078,7 @@ namespace SelroRo
                         if (_progressBar.Value < 92) _progressBar.Value = Math.Min(92, 5 + (++step) * 3);
                     })));
 
-                // onReady fires immediately when each image arrives from Fal.
+                // onReady fires immediately when each image arrives from Flux.
                 Action<byte[], int> onReady = (img, n) =>
                 {
                     // onReady may fire on a worker thread while the UI thread reads _ffResults
