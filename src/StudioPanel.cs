@@ -584,7 +584,7 @@ namespace SelroRo
                 g.FillRectangle(dim, x1 + rw, y1, offX + drawW - (x1 + rw), rh);
 
                 // Red selection border
-                var border = Color.FromArgb(170, 30, 35, 255);
+                var border = BravotiaRed;
                 g.DrawRectangle(border, x1, y1, rw, rh);
 
                 // Corner handles
@@ -595,7 +595,7 @@ namespace SelroRo
                 // Dimension label
                 var labelText = (int)r.Width + " × " + (int)r.Height + " px";
                 g.DrawText(new Eto.Drawing.Font("Consolas", 10f, FontStyle.Bold),
-                           Color.FromArgb(230, 195, 100, 255), x1 + 6, y1 + 4, labelText);
+                           AmberGlow, x1 + 6, y1 + 4, labelText);
             }
         }
 
@@ -1299,7 +1299,7 @@ namespace SelroRo
         private static Button MakeWinBtn(string text)
         {
             var b = new Button { Text = text,
-                BackgroundColor = Color.FromArgb(0,0,0,255),
+                BackgroundColor = BgBar,
                 TextColor = Color.FromArgb(180,180,190,255),
                 Font = new Eto.Drawing.Font("Consolas", 9f, FontStyle.Bold) };
             b.Width = 28; b.Height = 24;
