@@ -303,8 +303,8 @@ namespace SelroRo
                             // gets no key. Cancelling the batch also stops this download.
                             bool apiHost = Uri.Compare(new Uri(imageUrl), new Uri(SubmitUrl), UriComponents.SchemeAndServer,
                                                        UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
-                            using var plain     = new HttpClient { Timeout = _http.Timeout };
-                            using var imageResp = await (apiHost ? _http : plain).GetAsync(imageUrl, ct);
+                            using var plain     = apiHost ? null : new HttpClient { Timeout = _http.Timeout };
+                            using var imageResp = await (plain ?? _http).GetAsync(imageUrl, ct);
                             byte[] png = await imageResp.EnsureSuccessStatusCode().Content.ReadAsByteArrayAsync();
                             return png;
                         }

@@ -336,8 +336,8 @@ namespace SelroRo
             // Cancelling the render also stops this download.
             bool apiHost = Uri.Compare(new Uri(imgUrl), new Uri(BaseUrl), UriComponents.SchemeAndServer,
                                        UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
-            using var plain     = new HttpClient { Timeout = _http.Timeout };
-            using var imageResp = await (apiHost ? _http : plain).GetAsync(imgUrl, ct);
+            using var plain     = apiHost ? null : new HttpClient { Timeout = _http.Timeout };
+            using var imageResp = await (plain ?? _http).GetAsync(imgUrl, ct);
             var imageBytes = await imageResp.EnsureSuccessStatusCode().Content.ReadAsByteArrayAsync();
             Log($"Downloaded {imageBytes.Length} bytes.");
             return imageBytes;
